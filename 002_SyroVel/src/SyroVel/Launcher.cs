@@ -299,7 +299,7 @@ namespace SyroVel {
             Get<Button>("BrowseClient").IsEnabled = Get<Button>("ResetClient").IsEnabled = Get<Button>("Save").IsEnabled = Get<Button>("Forget").IsEnabled = false;
             try {
                 startupCancellation = new CancellationTokenSource();
-                HideForGame();
+                HideForGame(); ShowEarlyLoading();
                 // The probe starts before the window hides and is awaited later, so the connection
                 // check overlaps with saving settings.
                 var reachable = Core.Probe(s);
