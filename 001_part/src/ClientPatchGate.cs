@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -125,7 +127,7 @@ internal sealed class TrustedClientFiles : IDisposable
     {
         try
         {
-            foreach (KeyValuePair<string, string> trusted in GuardTrust.Hashes)
+            foreach (KeyValuePair<string, string> trusted in SyroVel.BuildTrust.Hashes)
             {
                 string path = Path.Combine(root, trusted.Key);
                 // Each stream stays open with FileShare.Read, so the files cannot be written while
@@ -342,5 +344,126 @@ internal sealed class WindowRecall : IDisposable
             hook = IntPtr.Zero;
         }
         GC.KeepAlive(callback);
+    }
+}
+
+internal static class ClientPatchGate
+{
+    [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr window);
+    [DllImport("user32.dll")] private static extern bool IsHungAppWindow(IntPtr window);
+    [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr window, int show);
+    [DllImport("kernel32.dll", SetLastError = true)] private static extern bool ReadProcessMemory(IntPtr process, IntPtr address, byte[] buffer, IntPtr size, out IntPtr read);
+
+    /// <summary>
+    /// Arguments: the session id and the realm's login port, the same values the launcher hands to
+    /// Control/Start-Client.ps1. The install root is the parent of this exe's folder, and the
+    /// session folder is the one the launcher made and watches.
+    /// </summary>
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ClientPatchGate).Assembly.Location), ".."));
+        string run = Path.Combine(root, ".run", "launcher", args[0]);
+        Process game = null;
+        try
+        {
+            // The slot is taken and committed on this thread, which also runs the timer below.
+            using (ClientSlot slot = ClientSlot.Acquire(int.Parse(args[1])))
+            using (GameLoadingScreen screen = new GameLoadingScreen(root))
+            {
+                Exception failure = null;
+                screen.CancelRequested += delegate { failure = new OperationCanceledException("已取消本次游戏启动。"); Application.ExitThread(); };
+                screen.Show();
+                // The launcher closes its own early loading screen once this file exists.
+                File.WriteAllText(Path.Combine(run, "loading-window.ready"), "");
+                using (new TrustedClientFiles(root))
+                using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 150 })
+                {
+                    game = Process.Start(new ProcessStartInfo(Path.Combine(root, "Client", "main.exe")) { WorkingDirectory = Path.Combine(root, "Client"), UseShellExecute = false });
+                    File.WriteAllText(Path.Combine(run, "client.pid"), game.Id.ToString());
+                    Stopwatch clock = Stopwatch.StartNew();
+                    LoadingDeadline deadline = new LoadingDeadline();
+                    StartupHandoff handoff = new StartupHandoff();
+                    IntPtr window = IntPtr.Zero;
+                    TimeSpan? finishedAt = null;
+                    bool begun = false;
+                    WindowRecall recall = null;
+                    CodeIntegrity integrity = null;
+                    timer.Tick += delegate
+                    {
+                        try
+                        {
+                            if (game.HasExited) { Application.ExitThread(); return; }
+                            if (recall != null) { recall.Pump(); integrity.CheckNext(); return; }
+                            TimeSpan now = clock.Elapsed;
+                            int progress; string caption;
+                            if (ReadProgress(Path.Combine(run, "patch-progress.txt"), out progress, out caption))
+                            {
+                                deadline.ObserveProgress(now, progress);
+                                screen.SetProgress(progress, caption);
+                                if (progress >= 100 && finishedAt == null) { screen.Finish(); finishedAt = now; }
+                            }
+                            game.Refresh();
+                            if (window == IntPtr.Zero && game.MainWindowHandle != IntPtr.Zero) { window = game.MainWindowHandle; deadline.ObserveResources(now); }
+                            string timeout = deadline.GetTimeout(now);
+                            if (timeout != null) throw new TimeoutException(timeout);
+                            if (!begun && finishedAt != null && StartupHandoff.CompletionReady(finishedAt.Value, now, screen.ProgressValue)) { handoff.Begin(now); begun = true; }
+                            if (!begun) return;
+                            if (handoff.Observe(now, IsWindowVisible(window), !IsHungAppWindow(window)))
+                            {
+                                ShowWindow(window, StartupHandoff.ReadyWindowShowCommand);
+                                screen.CloseFinished();
+                                slot.Commit();
+                                File.WriteAllText(Path.Combine(run, "client-window.ready"), game.Id.ToString());
+                                recall = new WindowRecall(window);
+                                integrity = new CodeIntegrity((address, count) =>
+                                {
+                                    byte[] buffer = new byte[count];
+                                    IntPtr read;
+                                    if (!ReadProcessMemory(game.Handle, address, buffer, new IntPtr(count), out read) || read.ToInt64() != count)
+                                        throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                                    return buffer;
+                                });
+                            }
+                            else if (handoff.Expired(now)) throw new TimeoutException("游戏窗口10秒内未能正常显示，请重新启动游戏。");
+                        }
+                        catch (Exception ex) { failure = ex; Application.ExitThread(); }
+                    };
+                    timer.Start();
+                    Application.Run();
+                    if (recall != null) recall.Dispose();
+                }
+                if (failure != null) throw failure;
+            }
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            // The launcher shows this file's text when the gate exits with a failure.
+            File.WriteAllText(Path.Combine(run, "client-window.error"), ex.Message, Encoding.UTF8);
+            if (game != null) try { game.Kill(); } catch { }
+            return 1;
+        }
+    }
+
+    /// <summary>
+    /// Reads the first two lines of patch-progress.txt, the percentage and its caption, as the
+    /// launcher does. A missing, locked or unparsable file gives false.
+    /// </summary>
+    private static bool ReadProgress(string file, out int progress, out string caption)
+    {
+        progress = 0; caption = null;
+        try
+        {
+            if (!File.Exists(file)) return false;
+            using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+            {
+                string[] lines = reader.ReadToEnd().Split('\n');
+                if (lines.Length < 2 || !int.TryParse(lines[0], out progress)) return false;
+                caption = lines[1].Trim();
+                return true;
+            }
+        }
+        catch (IOException) { return false; }
     }
 }
