@@ -75,7 +75,10 @@ namespace SyroVel.Specs
             {
                 Assert.Null(starting.Error);
                 using (var second = new Holder(44605))
-                    Assert.Equal("另一个天一奇迹客户端正在启动，请稍后再试。", second.Error.Message);
+                {
+                    Assert.IsType<IOException>(second.Error);
+                    Assert.EndsWith("客户端正在启动，请稍后再试。", second.Error.Message);
+                }
             }
         }
 

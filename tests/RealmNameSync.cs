@@ -28,8 +28,8 @@ namespace SyroVel.Specs
         [Fact]
         public void RewriteChangesOnlyTheNamedGroupAndRefusesBadFilesAndNames()
         {
-            byte[] source = File(Record(1, "天一区原来的名字", 4), Record(2, "二区", 3));
-            Assert.Equal(File(Record(1, "天一区原来的名字", 4), Record(2, "新区", 3)), GameRealmNames.Rewrite(source, new Dictionary<short, string> { { 2, "新区" } }));
+            byte[] source = File(Record(1, "一区原来的名字", 4), Record(2, "二区", 3));
+            Assert.Equal(File(Record(1, "一区原来的名字", 4), Record(2, "新区", 3)), GameRealmNames.Rewrite(source, new Dictionary<short, string> { { 2, "新区" } }));
 
             var two = new Dictionary<short, string> { { 2, "新区" } };
             Assert.Throws<InvalidDataException>(() => GameRealmNames.Rewrite(File(Record(2, "二区", 3), Record(2, "又二区", 3)), two));
@@ -46,16 +46,16 @@ namespace SyroVel.Specs
             string list = Path.Combine(client, "Data", "Local", "Eng", "serverlist.bmd");
             string backup = list + ".before-gm-name-sync.bak";
             Directory.CreateDirectory(Path.GetDirectoryName(list));
-            byte[] original = File(Record(1, "天一区", 2), Record(2, "二区", 2));
+            byte[] original = File(Record(1, "一区", 2), Record(2, "二区", 2));
             System.IO.File.WriteAllBytes(list, original);
             try
             {
-                Assert.Equal("天一奇迹", GameRealmNames.DisplayName("天一奇迹（维护）"));
+                Assert.Equal("第一大区", GameRealmNames.DisplayName("第一大区服（维护）"));
                 GameRealmNames.SyncSelected(client, "area-2", "新区（12月13日开放）");
-                Assert.Equal(File(Record(1, "天一区", 2), Record(2, "新区", 2)), System.IO.File.ReadAllBytes(list));
+                Assert.Equal(File(Record(1, "一区", 2), Record(2, "新区", 2)), System.IO.File.ReadAllBytes(list));
                 GameRealmNames.SyncSelected(client, "area-2", "再开区");
                 Assert.Equal(original, System.IO.File.ReadAllBytes(backup));
-                Assert.Equal(File(Record(1, "天一区", 2), Record(2, "再开区", 2)), System.IO.File.ReadAllBytes(list));
+                Assert.Equal(File(Record(1, "一区", 2), Record(2, "再开区", 2)), System.IO.File.ReadAllBytes(list));
 
                 System.IO.File.Delete(backup);
                 GameRealmNames.SyncSelected(client, "area-2", "再开区");
