@@ -339,12 +339,14 @@ namespace SyroVel
     if(p.ExitCode!=0){CleanupSession(run);string error=Path.Combine(run,"client-window.error");throw new InvalidOperationException(File.Exists(error)?File.ReadAllText(error,Encoding.UTF8):"游戏启动失败，详情见 "+Path.Combine(run,"launcher-start.log"));}
    }
    if(cancellation.IsCancellationRequested){CleanupSession(run);throw new OperationCanceledException(cancellation);}
-   string ready=Path.Combine(run,"client-window.ready");
+   string ready=Path.Combine(run,"client-window.ready");int clientPid;
+   try{
    if(!File.Exists(ready))throw new InvalidOperationException("客户端未确认就绪，请查看启动日志。");
-   int clientPid=int.Parse(File.ReadAllText(ready).Trim());
+   clientPid=int.Parse(File.ReadAllText(ready).Trim());
    using(Process clientProcess=Process.GetProcessById(clientPid))
    {if(clientProcess.HasExited)throw new InvalidOperationException("客户端在初始化后退出。");}
    RequireAssistantReceipt(run,clientPid);
+   }catch{CleanupSession(run);throw;}
    Log("started server="+s.Id+" pid="+clientPid);return "游戏已启动 · PID "+clientPid;
    }finally{if(acquired)singleLaunch.ReleaseMutex();}
    }

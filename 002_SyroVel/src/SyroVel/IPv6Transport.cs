@@ -75,7 +75,7 @@ public static class IPv6Transport
             // The script may wait on an elevation prompt, so the wait lasts up to 2 minutes.
             // Success needs exit code 0 and a result file containing exactly "OK". Any other text
             // becomes the exception message.
-            if (!process.WaitForExit(120000)) throw new TimeoutException("IPv6 连接准备超时；请检查管理员授权提示。");
+            if (!process.WaitForExit(120000)) { try { process.Kill(); } catch { } throw new TimeoutException("IPv6 连接准备超时；请检查管理员授权提示。"); }
             string result = File.Exists(output) ? File.ReadAllText(output, Encoding.UTF8) : "IPv6 组件未返回结果。";
             if (process.ExitCode != 0 || result != "OK") throw new InvalidOperationException(result);
         }
