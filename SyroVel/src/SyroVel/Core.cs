@@ -103,10 +103,10 @@ namespace SyroVel
    HashSet<string> ids=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
    // Ids are compared case-insensitively for duplicates. The host must start with a letter or
    // digit and contain only letters, digits, dots and hyphens.
-   foreach(Server s in c.Servers){if(s==null||string.IsNullOrWhiteSpace(s.Id)||!System.Text.RegularExpressions.Regex.IsMatch(s.Id,"^[a-zA-Z0-9_-]{1,64}$")||!ids.Add(s.Id)||string.IsNullOrWhiteSpace(s.Name)||s.Name.Length>80||string.IsNullOrWhiteSpace(s.Group)||s.Group.Length>80||s.Port<1||s.Port>65535||string.IsNullOrWhiteSpace(s.Host)||s.Host.Length>253||!System.Text.RegularExpressions.Regex.IsMatch(s.Host,@"^[a-zA-Z0-9][a-zA-Z0-9.\-]*$")||Uri.CheckHostName(s.Host)==UriHostNameType.Unknown)throw new InvalidDataException("区服字段不合法或区服 ID 重复。");IPv6Transport.Validate(s);}
+   foreach(Server s in c.Servers){if(s==null||string.IsNullOrWhiteSpace(s.Id)||!Regex.IsMatch(s.Id,"^[a-zA-Z0-9_-]{1,64}$")||!ids.Add(s.Id)||string.IsNullOrWhiteSpace(s.Name)||s.Name.Length>80||string.IsNullOrWhiteSpace(s.Group)||s.Group.Length>80||s.Port<1||s.Port>65535||string.IsNullOrWhiteSpace(s.Host)||s.Host.Length>253||!Regex.IsMatch(s.Host,@"^[a-zA-Z0-9][a-zA-Z0-9.\-]*$")||Uri.CheckHostName(s.Host)==UriHostNameType.Unknown)throw new InvalidDataException("区服字段不合法或区服 ID 重复。");IPv6Transport.Validate(s);}
   }
   public static void CheckAccount(string id)
-  {if(!System.Text.RegularExpressions.Regex.IsMatch(id??"","^[a-zA-Z0-9_]{0,10}$"))throw new InvalidDataException("账号最多 10 位，只能包含英文字母、数字或下划线。");}
+  {if(!Regex.IsMatch(id??"","^[a-zA-Z0-9_]{0,10}$"))throw new InvalidDataException("账号最多 10 位，只能包含英文字母、数字或下划线。");}
   public static string OptionText(string old,int mode,bool window,string id)
   {
    CheckAccount(id);
@@ -192,7 +192,7 @@ namespace SyroVel
    // Redirects are off, so a 3xx response fails the OK check below. For one fixed host on port
    // 443, the certificate is accepted only within its validity period and when its SHA-256 matches
    // the fixed fingerprint.
-   Uri u=new Uri(address);if(u.Scheme!="https"||!string.IsNullOrEmpty(u.UserInfo)||!string.IsNullOrEmpty(u.Fragment))throw new InvalidDataException("外网配置必须使用 HTTPS 地址。");HttpWebRequest req=(HttpWebRequest)WebRequest.Create(u);req.AllowAutoRedirect=false;if(u.Host=="203.0.113.10"&&u.Port==443)req.ServerCertificateValidationCallback=(sender,certificate,chain,errors)=>{if(certificate==null)return false;using(var leaf=new System.Security.Cryptography.X509Certificates.X509Certificate2(certificate))using(var sha=SHA256.Create())return DateTime.Now>=leaf.NotBefore&&DateTime.Now<=leaf.NotAfter&&string.Equals(BitConverter.ToString(sha.ComputeHash(leaf.RawData)).Replace("-",""),"5595F52F6A5A553BC63A4726DD89EC47AB9E3ABC0FDDF4F97EBAA0767914FEBE",StringComparison.OrdinalIgnoreCase);};req.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);req.Timeout=timeoutMs;req.ReadWriteTimeout=timeoutMs;using(CancellationTokenSource cancel=new CancellationTokenSource(timeoutMs))using(cancel.Token.Register((Action)req.Abort))
+   Uri u=new Uri(address);if(u.Scheme!="https"||!string.IsNullOrEmpty(u.UserInfo)||!string.IsNullOrEmpty(u.Fragment))throw new InvalidDataException("外网配置必须使用 HTTPS 地址。");HttpWebRequest req=(HttpWebRequest)WebRequest.Create(u);req.AllowAutoRedirect=false;if(u.Host=="203.0.113.10"&&u.Port==443)req.ServerCertificateValidationCallback=ValidCert;req.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);req.Timeout=timeoutMs;req.ReadWriteTimeout=timeoutMs;using(CancellationTokenSource cancel=new CancellationTokenSource(timeoutMs))using(cancel.Token.Register((Action)req.Abort))
    using(HttpWebResponse r=(HttpWebResponse)await req.GetResponseAsync())
    {
     // ContentLength is -1 when unknown, so this check passes; the read loop still enforces the
@@ -255,17 +255,16 @@ namespace SyroVel
     {
      Uri u=new Uri(endpoint);
      if(u.Scheme!="https"||!string.IsNullOrEmpty(u.UserInfo)||!string.IsNullOrEmpty(u.Fragment))throw new InvalidDataException("区服同步地址必须使用 HTTPS。");
-     Encoding utf8=Encoding.UTF8;
      // With a distinct fallback present, the primary endpoint gets only 2000 ms, so the fallback
      // still gets its full 6000 ms. A single endpoint always gets 6000 ms.
-     string text=utf8.GetString(await fetch(endpoint,endpoint==address && (new[]{address,fallback}).Where(x=>!string.IsNullOrWhiteSpace(x)).Distinct().Count()>1?2000:6000));
+     string text=Encoding.UTF8.GetString(await fetch(endpoint,endpoint==address && (new[]{address,fallback}).Where(x=>!string.IsNullOrWhiteSpace(x)).Distinct().Count()>1?2000:6000));
      return DecodeSignedCatalog(text);
     }
     catch(Exception ex)
     {
      // Only these exception types move on to the next endpoint. Any other type propagates at once.
      // The last failure becomes the inner exception of the final error.
-     if(!(ex is WebException||ex is OperationCanceledException||ex is IOException||ex is InvalidDataException||ex is System.Security.Cryptography.CryptographicException||ex is ArgumentException||ex is InvalidOperationException||ex is FormatException))throw;
+     if(!(ex is WebException||ex is OperationCanceledException||ex is IOException||ex is InvalidDataException||ex is CryptographicException||ex is ArgumentException||ex is InvalidOperationException||ex is FormatException))throw;
      last=ex;Log("catalog endpoint failed: "+endpoint+" "+ex.ToString());
     }
    }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -60,7 +61,7 @@ public static class IPv6Transport
         // The catalogue is reloaded and must still hold an identical enabled entry, so a stale
         // selection is refused. This call blocks the caller.
         Catalog catalog = Core.LoadCatalog().GetAwaiter().GetResult();
-        if (!System.Linq.Enumerable.Any(catalog.Servers, s => s.Id == server.Id && s.IPv6Host == server.IPv6Host && s.Port == server.Port && s.GamePort == server.GamePort && s.Enabled))
+        if (!catalog.Servers.Any(s => s.Id == server.Id && s.IPv6Host == server.IPv6Host && s.Port == server.Port && s.GamePort == server.GamePort && s.Enabled))
             throw new InvalidDataException("区服配置已变化，请刷新列表后重新选择。");
         string dir = Path.Combine(root, ".run", "launcher", session);
         string input = Path.Combine(dir, "ipv6-catalog.json");

@@ -306,16 +306,14 @@ namespace SyroVel {
                 // Yields once so the hide takes effect and a cancel from the loading screen can be
                 // observed before Save runs.
                 await Task.Delay(1);
-                CancellationToken cancelled = startupCancellation.Token;
                 // Cancellation is checked before saving and again after the probe; the token also
                 // goes to StartGame so it can stop midway.
-                cancelled.ThrowIfCancellationRequested();
+                startupCancellation.Token.ThrowIfCancellationRequested();
                 Save();
                 status.Text = "正在连接 " + s.Name + "…"; detail.Text = "游戏底部进度条加载完成后，进入账号登录界面。";
                 var connected = await reachable;
                 if(!connected) throw new InvalidOperationException("无法连接区服。请检查服务端和连接地址后重试。");
-                cancelled = startupCancellation.Token;
-                cancelled.ThrowIfCancellationRequested();
+                startupCancellation.Token.ThrowIfCancellationRequested();
                 // A JSON round-trip gives the background task its own copy of the preferences, so
                 // later edits on the UI thread cannot change what StartGame reads.
                 var p = Core.Json.Deserialize<Preferences>(Core.Json.Serialize(prefs));
@@ -527,8 +525,8 @@ namespace SyroVel {
         /// </summary>
         sealed class FolderOwner : System.Windows.Forms.IWin32Window {
             public IntPtr Handle { get; private set; }
-            public FolderOwner(System.Windows.Window window) {
-                Handle = new System.Windows.Interop.WindowInteropHelper(window).Handle;
+            public FolderOwner(Window window) {
+                Handle = new WindowInteropHelper(window).Handle;
             }
         }
     }
