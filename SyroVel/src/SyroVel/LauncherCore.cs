@@ -51,7 +51,7 @@ public class SignedCatalog { public int schemaVersion { get; set; } public strin
 public class Mode
 {
     public int Index; public string Label;
-    public Mode(int i, string l) { Index = i; Label = l; }
+    public Mode(int index, string label) { Index = index; Label = label; }
     /// <summary>
     /// List controls show Label through this override.
     /// </summary>

@@ -13,15 +13,15 @@ namespace SyroVel
         /// Throws on the first failed check, so Run stops there and the report is never written; a
         /// report file exists only when every check passed.
         /// </summary>
-        private static void Assert(bool b, string m) { if (!b) throw new Exception("FAIL " + m); }
+        private static void Assert(bool condition, string message) { if (!condition) throw new Exception("FAIL " + message); }
         /// <summary>
         /// Any exception counts as a rejection, so this only proves that the action threw, not why
         /// it threw.
         /// </summary>
-        private static void Reject(Action a)
+        private static void Reject(Action action)
         {
             var failed = false;
-            try { a(); } catch { failed = true; }
+            try { action(); } catch { failed = true; }
             Assert(failed, "expected rejection");
         }
         public static void Run(string report)
@@ -49,7 +49,7 @@ namespace SyroVel
                results.Add("PASS: all eight native resolutions, window/fullscreen, account and unknown option preservation"); }
             { Reject(() => Core.CheckAccount("bad\r\nID:x")); Reject(() => Core.CheckAccount("12345678901")); Reject(() => Core.OptionText("", 99, true, "")); Reject(() => Core.OptionText("", 8, true, "")); Assert(Core.OptionText("ID:old\nID:duplicate", 3, true, "").Split(new[] { "ID:" }, StringSplitOptions.None).Length == 2, "duplicate keys"); results.Add("PASS: invalid account, config injection, invalid mode and duplicate option key handling"); }
             { var c = Core.Read<Catalog>(Path.Combine(Core.BaseDir, "servers.json")); Core.Validate(c); c.Servers.Add(c.Servers[0]); Reject(() => Core.Validate(c)); c.Servers.RemoveAt(c.Servers.Count - 1); c.Servers[0].Host = "localhost -evil"; Reject(() => Core.Validate(c)); results.Add("PASS: catalog, duplicate ID and host argument injection rejection"); }
-            { Reject(() => { var c = new byte[] { 1 }; Core.VerifySignature(c, new byte[] { 2 }); }); results.Add("PASS: unsigned/untrusted remote configuration blocked"); }
+            { Reject(() => Core.VerifySignature(new byte[] { 1 }, new byte[] { 2 })); results.Add("PASS: unsigned/untrusted remote configuration blocked"); }
             { using (var rsa = new RSACryptoServiceProvider(2048))
               {
                   // Keeps the throwaway test key out of the machine's key store.
